@@ -1,0 +1,17 @@
+namespace MT4API
+{
+    /// <summary>
+    /// Immutable bid/ask pair; only this library can construct one.
+    /// </summary>
+    public class Quote
+    {
+        public readonly double Bid;
+        public readonly double Ask;
+
+        internal Quote(double bid, double ask)
+        {
+            this.Bid = bid;
+            this.Ask = ask;
+        }
+    }
+}
