@@ -1,8 +1,11 @@
+using System;
+
 namespace MT4API
 {
     /// <summary>
     /// Immutable bid/ask pair; only this library can construct one.
     /// </summary>
+    [Serializable]
     public class Quote
     {
         public readonly double Bid;

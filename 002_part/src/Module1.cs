@@ -35,18 +35,18 @@ internal unsafe partial class Module1
 
     /// Return Type: void
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitbegin_app_domain;
+    internal static void* __onexitbegin_app_domain;
 
     /// Return Type: void
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitend_app_domain;
+    internal static void* __onexitend_app_domain;
 
     [FixedAddressValueType]
     internal static void* lockHandle;
 
     [FixedAddressValueType]
     internal static int lockCount;
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern int strncpy_s(
@@ -54,7 +54,7 @@ internal unsafe partial class Module1
         uint p1,
         sbyte* p2,
         uint p3);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern int MessageBoxA(
@@ -62,19 +62,19 @@ internal unsafe partial class Module1
         sbyte* p1,
         sbyte* p2,
         uint p3);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern uint strlen(
         sbyte* p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern int AllocConsole();
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     public static extern void* _getFiberPtrId();
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void _amsg_exit(
@@ -82,56 +82,34 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     public static extern void __security_init_cookie();
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+    [DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void Sleep(
         uint p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void cl(
-        string p0,
-        System.Exception p1);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void cl(
-        string p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void cm();
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void cn(
-        System.Exception p0,
-        System.Exception p1);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void co(
-        System.EventHandler p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void _cexit();
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void* _encode_pointer(
         void* p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void* _decode_pointer(
         void* p0);
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern void* _encoded_null();
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcr90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern int __FrameUnwindFilter(
