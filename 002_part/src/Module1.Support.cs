@@ -161,36 +161,28 @@ internal unsafe partial class Module1
 
     internal static void ce()
     {
-        if (lockHandle != null)
-            GCHandle.FromIntPtr(new IntPtr(lockHandle)).Free();
+        ValueType handle = getLockHandle();
+        if (handle != null)
+            ((GCHandle)handle).Free();
         lockHandle = null;
     }
 
     internal static void _exit_callback()
     {
-        if (ao == null)
-            return;
-        runExitList(ao, ap);
-        ao = null;
-        ap = null;
-        an = 0;
-        releaseLock();
+        runExitList(ref ao, ref ap, ref an);
     }
 
     internal static void _app_exit_callback()
     {
-        if (__onexitbegin_app_domain == null)
-            return;
-        runExitList(__onexitbegin_app_domain, __onexitend_app_domain);
-        __onexitbegin_app_domain = null;
-        __onexitend_app_domain = null;
-        __exit_list_size_app_domain = 0;
-        releaseLock();
+        runExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain, ref __exit_list_size_app_domain);
     }
 
-    // Runs an exit list, last registered first, skipping empty entries, and frees it.
-    static void runExitList(void* begin, void* end)
+    // Runs an exit list that was made, last registered first, skipping empty entries; then frees
+    // and clears it and releases the lock that making it took.
+    static void runExitList(ref void* begin, ref void* end, ref uint size)
     {
+        if (begin == null)
+            return;
         void** first = (void**)_decode_pointer(begin);
         for (void** entry = (void**)_decode_pointer(end); entry-- > first; )
         {
@@ -199,6 +191,10 @@ internal unsafe partial class Module1
                 function();
         }
         Marshal.FreeHGlobal((IntPtr)first);
+        begin = null;
+        end = null;
+        size = 0;
+        releaseLock();
     }
 
     // The module failed to load.
