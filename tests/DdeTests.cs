@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading;
 using MT4API;
 using NDde.Server;
 using Xunit;
@@ -23,6 +25,11 @@ public class DdeTests
         dde.Unubscribe("EURUSD");
         server.Publish("EURUSD", "1.1013 1.1015");
         Assert.Single(quotes);
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try { server.Publish("GBPUSD", "1.2701 1.2703"); }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+        Assert.Equal(new object[] { "GBPUSD", 1.2701, 1.2703 }, new object[] { quotes[1].Symbol, quotes[1].Bid, quotes[1].Ask });
         Assert.Throws<IndexOutOfRangeException>(() => server.Publish("GBPUSD", "1.2701"));
         dde.Disconnect();
         server.Unregister();

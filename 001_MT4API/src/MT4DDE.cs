@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using NDde.Client;
 
@@ -44,18 +45,19 @@ namespace MT4API
 
         void client_Advise(object sender, DdeAdviseEventArgs e)
         {
-            if (_OnQuote == null)
+            EventHandler<QuoteEventArgs> onQuote = _OnQuote;
+            if (onQuote == null)
                 return;
             string pr = e.Text;
             // Expects "bid ask" separated by a space; a missing part or non-numeric text throws.
-            // Parsing uses the current culture.
+            // Prices have dot decimals whatever the culture.
             string[] parts = pr.Split(new char[] { ' ' });
 
-            double bid = double.Parse(parts[0]);
-            double ask = double.Parse(parts[1]);
+            double bid = double.Parse(parts[0], CultureInfo.InvariantCulture);
+            double ask = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
             QuoteEventArgs qea = new QuoteEventArgs(e.Item, bid, ask);
-            _OnQuote(this, qea);
+            onQuote(this, qea);
         }
     }
 }
