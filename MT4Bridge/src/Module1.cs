@@ -199,24 +199,24 @@ internal unsafe partial class Module1
     }
     internal static int intResponse(int id, int value)
     {
-        try { Server.getInstance(id).setResponse((object)value);  return 1; }
+        try { Server.getInstance(id).setResponse(value);  return 1; }
         catch (Exception e) { new Logger("CInterface").error(e.Message); return 0; }
     }
     internal static int boolResponse(int id, int value)
     {
-        try { Server.getInstance(id).setResponse((object)(value != 0)); return 1; }
+        try { Server.getInstance(id).setResponse(value != 0); return 1; }
         catch (Exception e) { new Logger("CInterface").error(e.Message);   return 0; }
     }
     internal static int doubleResponse(int id, double value)
     {
-        try { Server.getInstance(id).setResponse((object)value);  return 1; }
+        try { Server.getInstance(id).setResponse(value);  return 1; }
         catch (Exception e) { new Logger("CInterface").error(e.Message); return 0; }
     }
     internal static int stringResponse(int id, sbyte* value)
     {
         // The incoming pointer is read as a null-terminated 8-bit string; it must point to
         // terminated memory or the read runs past the buffer.
-        try { Server.getInstance(id).setResponse((object)new string(value)); return 1; }
+        try { Server.getInstance(id).setResponse(new string(value)); return 1; }
         catch (Exception e) { new Logger("CInterface").error(e.Message);  return 0; }
     }
     internal static int datetimeResponse(int id, int value)
@@ -245,7 +245,7 @@ internal unsafe partial class Module1
             // size of zero sends back an empty array.
             ret = new double[size];
             for (int i = 0; i < size; i++) ret[i] = ar[i];
-            Server.getInstance(id).setResponse((object)ret);
+            Server.getInstance(id).setResponse(ret);
             return 1;
         }
         catch (Exception e) { new Logger("CInterface").error(e.Message); return 0; }
@@ -374,9 +374,9 @@ internal unsafe partial class Module1
             {
                 // The counter is decremented before callbacks run, but bq runs only after them and
                 // only for the one that brought it to zero.
-                bool t = ((Interlocked.Decrement(ref ag)) == 0);
+                bool lastDomain = Interlocked.Decrement(ref ag) == 0;
                 _app_exit_callback();
-                if (t)
+                if (lastDomain)
                 {
                     bq();
                 }
@@ -391,9 +391,9 @@ internal unsafe partial class Module1
         {
             // Same order as on domain unload, so a failed load tears down exactly what a completed
             // load would.
-            bool t = ((Interlocked.Decrement(ref ag)) == 0);
+            bool lastDomain = Interlocked.Decrement(ref ag) == 0;
             runAppExitCallbacks();
-            if (t)
+            if (lastDomain)
             {
                 bq();
             }
@@ -413,7 +413,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void initializeModule(b.LanguageSupport* cppModule)
     {
-        bool flag = false;
+        bool incremented = false;
 
         // Constrained regions are prepared so the counter increment in the finally below cannot be
         // cut off by a thread abort.
@@ -432,14 +432,14 @@ internal unsafe partial class Module1
                 // Increment and flag are set together in a finally, so cleanup runs only when the
                 // counter really was raised and is never decremented without a matching increment.
                 Interlocked.Increment(ref ag);
-                flag = true;
+                incremented = true;
             }
             bn(cppModule);
 
         }
         catch (Exception ex)
         {
-            if (flag)
+            if (incremented)
             {
                 cleanupAfterFailure(cppModule, ex);
             }
@@ -448,7 +448,7 @@ internal unsafe partial class Module1
         }
         catch
         {
-            if (flag)
+            if (incremented)
             {
                 cleanupAfterFailure(cppModule, null);
             }
@@ -471,8 +471,7 @@ internal unsafe partial class Module1
     {
         // A handle with no target is allocated so setMessage can later swap in text without
         // allocating; its value is stored in the first 4 bytes of the instance.
-        IntPtr tempIntPtr = (IntPtr)GCHandle.Alloc(null);
-        *(int*)__instance = (int)(tempIntPtr);
+        *(int*)__instance = (int)(IntPtr)GCHandle.Alloc(null);
 
         return __instance;
     }
@@ -482,25 +481,22 @@ internal unsafe partial class Module1
     {
         // The handle is read back from the first 4 bytes, so this layout assumes a pointer-sized
         // int as in a 32-bit process.
-        IntPtr tempIntPtr = new IntPtr(*(int*)__instance);
-        GCHandle __cliHandle = (GCHandle)tempIntPtr;
-        __cliHandle.Free();
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)__instance);
+        handle.Free();
         *(int*)__instance = 0;
     }
     [DebuggerStepThrough]
     internal static d* setMessage(d* __instance, string message)
     {
-        IntPtr tempIntPtr = new IntPtr(*(int*)__instance);
-        GCHandle __cliHandle = (GCHandle)tempIntPtr;
-        __cliHandle.Target = message;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)__instance);
+        handle.Target = message;
         return __instance;
     }
 
     internal static string getMessage(d* __instance)
     {
-        IntPtr tempIntPtr = new IntPtr(*(int*)__instance);
-        GCHandle __cliHandle = (GCHandle)tempIntPtr;
-        return (string)(__cliHandle.Target);
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)__instance);
+        return (string)handle.Target;
     }
 
     [DebuggerStepThrough]
@@ -508,8 +504,7 @@ internal unsafe partial class Module1
     {
         if ((lockHandle != null))
         {
-            IntPtr inst = new IntPtr(lockHandle);
-            return GCHandle.FromIntPtr(inst);
+            return GCHandle.FromIntPtr(new IntPtr(lockHandle));
         }
         return null;
     }
@@ -554,15 +549,14 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
 
-        if (initLockChecked() == flag)
+        if (initLockChecked())
         {
             // 128 bytes hold 32 four-byte function pointers, which matches the list size of 32 set
             // just after.
             IntPtr managed_buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            ao = (delegate*<void>*)(_encode_pointer(managed_buffer.ToPointer()));
+            ao = _encode_pointer(managed_buffer.ToPointer());
             // Begin and end start equal, meaning the exit list is empty.
             ap = ao;
             an = 32;
@@ -574,12 +568,10 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static int _initatexit_app_domain()
     {
-        bool flag = true;
-
-        if (initLockChecked() == flag)
+        if (initLockChecked())
         {
             IntPtr managed_buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)(_encode_pointer(managed_buffer.ToPointer()));
+            __onexitbegin_app_domain = _encode_pointer(managed_buffer.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32;
         }
