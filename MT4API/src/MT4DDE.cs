@@ -48,16 +48,14 @@ namespace MT4API
             EventHandler<QuoteEventArgs> onQuote = _OnQuote;
             if (onQuote == null)
                 return;
-            string pr = e.Text;
             // Expects "bid ask" separated by a space; a missing part or non-numeric text throws.
             // Prices have dot decimals whatever the culture.
-            string[] parts = pr.Split(new char[] { ' ' });
+            string[] parts = e.Text.Split(new char[] { ' ' });
 
             double bid = double.Parse(parts[0], CultureInfo.InvariantCulture);
             double ask = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
-            QuoteEventArgs qea = new QuoteEventArgs(e.Item, bid, ask);
-            onQuote(this, qea);
+            onQuote(this, new QuoteEventArgs(e.Item, bid, ask));
         }
     }
 }
