@@ -1,6 +1,7 @@
 /* Stand-in for the Windows libraries that MT4Bridge's Module1 imports (msvcr90.dll, kernel32.dll),
    built as libmsvcr90.so and libkernel32.so for Mono: only the functions that are called.
    strlen comes from libc, which this library links. */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
@@ -12,15 +13,15 @@ int strncpy_s(char *dest, unsigned size, const char *src, unsigned count)
 {
     size_t n;
     if (dest == NULL || size == 0)
-        return 22; /* EINVAL */
+        return EINVAL;
     if (src == NULL) {
         dest[0] = '\0';
-        return 22;
+        return EINVAL;
     }
     n = strnlen(src, count);
     if (n >= size) {
         dest[0] = '\0';
-        return 34; /* ERANGE */
+        return ERANGE;
     }
     memcpy(dest, src, n);
     dest[n] = '\0';
